@@ -125,7 +125,7 @@ namespace tmTrigger
                     KillProgram(todoItem.ProgramName, todoItem.ProgramPath);
                     // Gives the killed processes time to exit before starting a fresh copy.
                     Thread.Sleep(TimeSpan.FromSeconds(3));
-                    StartProgram(todoItem.ProgramPath);
+                    StartProgram(todoItem.ProgramPath, true);
                 }
                 else if (startHour < endHour)
                 {
@@ -190,8 +190,6 @@ namespace tmTrigger
             }
             else
             {
-                // With no name there is no running check, so non-forced calls never start
-                // anything.
                 if (programName != "")
                 {
                     bool appRunning = false;

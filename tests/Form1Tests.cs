@@ -83,6 +83,15 @@ namespace tmTrigger.Tests
         }
 
         [Fact]
+        public void EqualHoursRestartTheProgram()
+        {
+            Setup(Item("restarted", 5, 5), "restarted");
+            int first = Start("restarted");
+            Open();
+            WaitFor(() => !Ids("restarted").Contains(first) && Ids("restarted").Length == 1);
+        }
+
+        [Fact]
         public void HandsOverToTmRestAndClosesWhenTheLoopEndsEarly()
         {
             Setup("");
