@@ -77,10 +77,10 @@ namespace tmTrigger
                     {
                         doc.Load("todo.xml");
                         ToDo todo;
-                        foreach (XmlNode node in doc.DocumentElement.ChildNodes)
+                        foreach (XmlNode node in doc.DocumentElement.SelectNodes("*"))
                         {
-                            // Unknown attributes are ignored and missing ones stay null. Any bad
-                            // node aborts the rest of the file but keeps the items already added.
+                            // Only child elements are items, so comments are skipped. Unknown
+                            // attributes are ignored and missing ones stay null.
                             todo = new ToDo();
                             foreach (XmlAttribute attri in node.Attributes)
                             {

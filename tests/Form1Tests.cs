@@ -75,7 +75,7 @@ namespace tmTrigger.Tests
         public void StartEndsTmRestAndRunsEachProgramByItsHours()
         {
             int h = DateTime.Now.Hour;
-            Setup(Item("inside", h, (h + 1) % 24) + Item("outside", (h + 1) % 24, (h + 2) % 24), "inside", "outside");
+            Setup(Item("inside", h, (h + 1) % 24) + "<!-- a comment is no item -->" + Item("outside", (h + 1) % 24, (h + 2) % 24), "inside", "outside");
             Start("tmRest");
             Start("outside");
             Open();
