@@ -26,10 +26,10 @@ namespace tmTrigger
             {
                 // Any running tmRest is stopped first so only the copy launched at the end of the
                 // hour runs; failures are ignored.
-                Process[] localByName = Process.GetProcessesByName("tmRest");
-                for (int i = 0; i < localByName.Length; i++)
+                Process[] processes = Process.GetProcessesByName("tmRest");
+                for (int i = 0; i < processes.Length; i++)
                 {
-                    Process p = localByName[i];
+                    Process p = processes[i];
                     p.Kill();
                 }
             }
@@ -157,22 +157,22 @@ namespace tmTrigger
                 // Nothing is killed unless the program file exists at its path.
                 if (File.Exists(programPath))
                 {
-                    Process[] localByName;
+                    Process[] processes;
                     if (programName == "HLB Malaysia")
                     {
                         /* when kill the browser, need to kill mshta process to stop the autologin */
-                        localByName = Process.GetProcessesByName("mshta");
-                        for (int i = 0; i < localByName.Length; i++)
+                        processes = Process.GetProcessesByName("mshta");
+                        for (int i = 0; i < processes.Length; i++)
                         {
-                            Process p = localByName[i];
+                            Process p = processes[i];
                             p.Kill();
                         }
                     }
                     // Matches by process name without the .exe extension.
-                    localByName = Process.GetProcessesByName(programName);
-                    for (int i = 0; i < localByName.Length; i++)
+                    processes = Process.GetProcessesByName(programName);
+                    for (int i = 0; i < processes.Length; i++)
                     {
-                        Process p = localByName[i];
+                        Process p = processes[i];
                         p.Kill();
                     }
                 }
