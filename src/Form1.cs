@@ -29,8 +29,7 @@ namespace tmTrigger
                 Process[] processes = Process.GetProcessesByName("tmRest");
                 for (int i = 0; i < processes.Length; i++)
                 {
-                    Process p = processes[i];
-                    p.Kill();
+                    processes[i].Kill();
                 }
             }
             catch { }
@@ -164,16 +163,14 @@ namespace tmTrigger
                         processes = Process.GetProcessesByName("mshta");
                         for (int i = 0; i < processes.Length; i++)
                         {
-                            Process p = processes[i];
-                            p.Kill();
+                            processes[i].Kill();
                         }
                     }
                     // Matches by process name without the .exe extension.
                     processes = Process.GetProcessesByName(programName);
                     for (int i = 0; i < processes.Length; i++)
                     {
-                        Process p = processes[i];
-                        p.Kill();
+                        processes[i].Kill();
                     }
                 }
             }
