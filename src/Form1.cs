@@ -60,8 +60,8 @@ namespace tmTrigger
             {
                 // Uses the working directory, not the exe folder, so tmRest.exe is found only when
                 // both match.
-                string exeFilePath = Directory.GetCurrentDirectory();
-                Process.Start(exeFilePath + "\\tmRest.exe");
+                string workingDirectory = Directory.GetCurrentDirectory();
+                Process.Start(workingDirectory + "\\tmRest.exe");
                 Close();
             });
         }
