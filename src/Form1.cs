@@ -75,12 +75,11 @@ namespace tmTrigger
                     try
                     {
                         doc.Load("todo.xml");
-                        ToDo todo;
                         foreach (XmlNode node in doc.DocumentElement.SelectNodes("*"))
                         {
                             // Only child elements are items, so comments are skipped. Unknown
                             // attributes are ignored and missing ones stay null.
-                            todo = new ToDo();
+                            ToDo todo = new ToDo();
                             foreach (XmlAttribute attri in node.Attributes)
                             {
                                 switch (attri.Name)
